@@ -24,6 +24,12 @@ internal static partial class UnixFiles
     [LibraryImport("libc", EntryPoint = "free")]
     private static partial void Free(nint pointer);
 
+    [LibraryImport("libc", EntryPoint = "statx", StringMarshalling = StringMarshalling.Utf8)]
+    private static partial int StatxNative(int directoryFd, string path, int flags, int mask, [Out] byte[] buffer);
+
+    [LibraryImport("libc", EntryPoint = "realpath", StringMarshalling = StringMarshalling.Utf8)]
+    private static partial nint RealPathNative(string path, nint resolved);
+
     [LibraryImport("libc", EntryPoint = "geteuid")]
     private static partial uint GetEffectiveUserId();
 

@@ -15,9 +15,9 @@ if (args.Length > 0 && (
     {
         var keys = ReleaseSignature.GenerateKeys();
         Console.WriteLine("Private key (keep it offline; it signs releases):");
-        Console.WriteLine(keys.PrivatePem);
+        Console.WriteLine(keys.PrivateKeyPem);
         Console.WriteLine("Public key (MonitorSettings:UpdatePublicKey, to trust other keys than the one built into the release):");
-        Console.WriteLine(keys.PublicPem);
+        Console.WriteLine(keys.PublicKeyPem);
         return 0;
     }
 
@@ -63,6 +63,7 @@ try
     builder.Services.AddSingleton<IHostInfoCollector, HostInfoCollector>();
     builder.Services.AddSingleton<UpdateConfirmation>();
     builder.Services.AddSingleton<IReportDeliveredHandler>(sp => sp.GetRequiredService<UpdateConfirmation>());
+    builder.Services.AddSingleton<IUpdateSource, HubUpdateSource>();
     builder.Services.AddSingleton<IUpdateInstaller, WindowsUpdateInstaller>();
     builder.Services.AddHostedService<UpdateWorker>();
 

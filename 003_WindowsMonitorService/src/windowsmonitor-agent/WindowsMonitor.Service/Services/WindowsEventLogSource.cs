@@ -37,7 +37,7 @@ public class WindowsEventLogSource : IEventLogSource
                     EventId: record.Id,
                     Level: record.Level ?? 2,
                     TimeCreatedUtc: (record.TimeCreated ?? DateTime.Now).ToUniversalTime(),
-                    MessageProvider: record.FormatDescription);
+                    Message: record.FormatDescription);
             }
         }
     }

@@ -40,11 +40,11 @@ public static class WindowsNetworkAdapters
                 BytesSent: stats.BytesSent,
                 // Packet error/discard counters are not surfaced on every Windows
                 // platform — degrade to null rather than aborting the adapter.
-                PacketsWithErrors: TrySum(() => stats.IncomingPacketsWithErrors,
+                Errors: TrySum(() => stats.IncomingPacketsWithErrors,
                     () => stats.OutgoingPacketsWithErrors),
-                PacketsDiscarded: TrySum(() => stats.IncomingPacketsDiscarded,
+                Discards: TrySum(() => stats.IncomingPacketsDiscarded,
                     () => stats.OutgoingPacketsDiscarded),
-                LinkSpeedBps: (nic.Speed > 0 && nic.Speed <= MaxPlausibleLinkSpeed)
+                LinkSpeedBitsPerSecond: (nic.Speed > 0 && nic.Speed <= MaxPlausibleLinkSpeed)
                     ? nic.Speed : null));
         }
         return readings;

@@ -57,7 +57,7 @@ public sealed class WindowsPlatform : AgentPlatform, IDisposable
         }
     }
 
-    public override (long usedBytes, long totalCapacityBytes) ReadMemory()
+    public override (long UsedBytes, long TotalBytes) ReadMemory()
     {
         var gcInfo = GC.GetGCMemoryInfo();
         if (_availableMemoryCounter == null)
@@ -76,10 +76,10 @@ public sealed class WindowsPlatform : AgentPlatform, IDisposable
             try
             {
                 volumes.Add(new VolumeUsage(
-                    Mount: drive.Name,
-                    Volume: drive.Name.TrimEnd('\\', '/'),
+                    Name: drive.Name,
+                    IoKey: drive.Name.TrimEnd('\\', '/'),
                     TotalBytes: drive.TotalSize,
-                    FreeBytes: drive.AvailableFreeSpace));
+                    AvailableBytes: drive.AvailableFreeSpace));
             }
             catch (Exception ex)
             {
