@@ -6,6 +6,7 @@ using WindowsMonitor.Agent.Configuration;
 
 namespace WindowsMonitor.Tests;
 
+[System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
 public class CheckTests
 {
     private static async Task<Dictionary<string, WindowsMonitor.Contracts.CheckResult>> Run(

@@ -154,17 +154,13 @@ public sealed class CheckRunner : IDisposable
 
         Timed(result, check, started, $"HTTP {code}");
         result.CertificateExpiresAt = expires;
-        if (expires is { } notAfter)
+        if (expires is { } notAfter && notAfter < DateTime.UtcNow.AddDays(check.CertificateWarningDays))
         {
-            var now = DateTime.UtcNow;
-            var certificate = notAfter < now ? CheckStatuses.Critical
-                : notAfter < now.AddDays(check.CertificateWarningDays) ? CheckStatuses.Warning
-                : CheckStatuses.Ok;
-            if (certificate != CheckStatuses.Ok)
-            {
-                result.Message += $"; certificate {(notAfter < now ? "expired" : "expires")} {notAfter:u}";
-                result.Status = Rank(certificate) > Rank(result.Status) ? certificate : result.Status;
-            }
+            var expired = notAfter < DateTime.UtcNow;
+            result.Message += $"; certificate {(expired ? "expired" : "expires")} {notAfter:u}";
+            result.Status = expired ? CheckStatuses.Critical
+                : result.Status == CheckStatuses.Ok ? CheckStatuses.Warning
+                : result.Status;
         }
     }
 
@@ -229,9 +225,6 @@ public sealed class CheckRunner : IDisposable
         result.Status = CheckStatuses.Critical;
         result.Message = message;
     }
-
-    private static int Rank(string status) =>
-        status == CheckStatuses.Critical ? 2 : status == CheckStatuses.Warning ? 1 : 0;
 
     private static bool IsType(CheckDefinition check, string type) =>
         string.Equals(check.Type, type, StringComparison.OrdinalIgnoreCase);
