@@ -8,6 +8,7 @@ using MessagePack;
 using WindowsMonitor.Contracts;
 
 var builder = WebApplication.CreateBuilder(args);
+builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);  // one line a report
 var apiKey = builder.Configuration["api-key"] ?? string.Empty;
 var data = Path.GetFullPath(builder.Configuration["data"] ?? "hub-data");
 var releases = Path.Combine(data, "releases");
