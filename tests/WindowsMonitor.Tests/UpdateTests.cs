@@ -23,13 +23,13 @@ public class UpdateTests
         UpdateConfirmation Confirmation, UpdateWorker Worker);
 
     /// <summary>An agent whose hub offers release 99.0.0, signed by <paramref name="signingKey"/>.</summary>
-    private static Hub Agent(byte[] release, string signingKey, string publicKey)
+    private static Hub Agent(byte[] release, string signingKey, string publicKey, string downloadUrl = "/api/agent/download/agent.zip")
     {
         var directory = Wait.TempDirectory();
         var file = Path.Combine(directory, "agent.zip");
         File.WriteAllBytes(file, release);
         var offer = new UpdateOffer("99.0.0", "agent.zip", release.Length, ReleaseSignature.Sha256Of(file),
-            ReleaseSignature.Sign(file, signingKey), "/api/agent/download/agent.zip");
+            ReleaseSignature.Sign(file, signingKey), downloadUrl);
         var handler = new CaptureHandler
         {
             Respond = request => request.RequestUri!.AbsolutePath == "/api/agent/update"
@@ -53,11 +53,13 @@ public class UpdateTests
         return new Hub(settings, new UpdateState(settings.EffectiveStateDirectory), installer, handler, confirmation, worker);
     }
 
-    [Fact]
-    public async Task An_announced_release_that_verifies_is_downloaded_and_installed()
+    [Theory]
+    [InlineData("/api/agent/download/agent.zip", "https://hub.example.com/api/agent/download/agent.zip", true)]
+    [InlineData("http://downloads.example.net/agent.zip", "http://downloads.example.net/agent.zip", false)]
+    public async Task An_announced_release_that_verifies_is_downloaded_and_installed(string downloadUrl, string fetched, bool keySent)
     {
         var (privateKey, publicKey) = ReleaseSignature.GenerateKeys();
-        var agent = Agent([1, 2, 3], privateKey, publicKey);
+        var agent = Agent([1, 2, 3], privateKey, publicKey, downloadUrl);
 
         await agent.Worker.StartAsync(CancellationToken.None);
         agent.Confirmation.OnReportDelivered("99.0.0");
@@ -68,7 +70,8 @@ public class UpdateTests
         Assert.Equal(("99.0.0", agent.State.StagedFile("99.0.0", "agent.zip")), (version, file));
         Assert.Equal([1, 2, 3], content);
         Assert.Equal("secret", agent.Handler.Requests[0].Request.Headers.GetValues("X-API-Key").Single());
-        Assert.Equal("https://hub.example.com/api/agent/download/agent.zip", agent.Handler.Requests[1].Request.RequestUri!.ToString());
+        Assert.Equal(fetched, agent.Handler.Requests[1].Request.RequestUri!.ToString());
+        Assert.Equal(keySent, agent.Handler.Requests[1].Request.Headers.Contains("X-API-Key"));  // the key goes to the hub only
     }
 
     [Fact]

@@ -60,7 +60,12 @@ public class HubUpdateSource : IUpdateSource
     private async Task<HttpResponseMessage> SendAsync(Uri url, HttpCompletionOption completion, CancellationToken cancellationToken)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
-        request.Headers.Add("X-API-Key", _settings.ApiKey);
+        // The key goes only to the hub itself, never to another host or scheme a download URL names.
+        if (Uri.Compare(url, AgentApi.BaseUri(_settings.ApiEndpoint), UriComponents.SchemeAndServer,
+                UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) == 0)
+        {
+            request.Headers.Add("X-API-Key", _settings.ApiKey);
+        }
         return await _httpClientFactory.CreateClient(RemoteConfigWorker.HttpClientName).SendAsync(request, completion, cancellationToken);
     }
 }
