@@ -35,7 +35,7 @@ public static class AgentHost
         services.AddSingleton<RemoteSettingsStore>();
         services.AddSingleton<IPostConfigureOptions<MonitorSettings>, RemoteSettingsPostConfigure>();
         services.AddSingleton<IOptionsChangeTokenSource<MonitorSettings>, RemoteSettingsChangeTokenSource>();
-        services.AddHttpClient("agent-api", client =>
+        services.AddHttpClient(RemoteConfigWorker.HttpClientName, client =>
         {
             client.Timeout = TimeSpan.FromSeconds(settings.TimeoutSeconds);
         });
@@ -53,7 +53,7 @@ public static class AgentHost
                 {
                     MaxRetryAttempts = 3,
                     Delay = TimeSpan.FromSeconds(2),
-                    BackoffType = Polly.DelayBackoffType.Exponential,
+                    BackoffType = DelayBackoffType.Exponential,
                     UseJitter = true,
                     ShouldHandle = static args => ValueTask.FromResult(
                         args.Outcome.Exception is HttpRequestException or TaskCanceledException
