@@ -74,6 +74,6 @@ public static class ReleaseSignature
 
     /// Read from the assembly's "UpdatePublicKey" metadata attribute.
     public static string? EmbeddedPublicKey { get; } = typeof(ReleaseSignature).Assembly
-        .GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+        .GetCustomAttributes<AssemblyMetadataAttribute>()
         .FirstOrDefault(a => a.Key == "UpdatePublicKey" && !string.IsNullOrWhiteSpace(a.Value))?.Value;
 }

@@ -43,7 +43,7 @@ public class UpdateConfirmation : IReportDeliveredHandler
         try
         {
             // A failure to write the note must not escape the delivery callback.
-            System.IO.Directory.CreateDirectory(_state.Directory);
+            Directory.CreateDirectory(_state.Directory);
             File.WriteAllText(_state.LatestVersionPath, latestAgentVersion);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -17,7 +17,7 @@ public class Worker : BackgroundService
     /// <summary>
     /// The last report collected; the shutdown notice is built from it.
     /// </summary>
-    private WindowsMonitor.Contracts.SystemMetrics? _lastCollected;
+    private SystemMetrics? _lastCollected;
 
     /// <summary>
     /// Holds the first report behind a boot. The service is started when Windows starts it,
