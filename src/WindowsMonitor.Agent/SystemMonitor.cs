@@ -203,7 +203,7 @@ public class SystemMonitor : ISystemMonitor, IDisposable
     {
         try
         {
-            var cpu = GetCpuUsageSync();
+            var cpu = GetCpuUsage();
             var (memUsed, _) = GetMemoryUsage();
 
             SampleNetwork();
@@ -248,7 +248,7 @@ public class SystemMonitor : ISystemMonitor, IDisposable
         }
     }
 
-    private double GetCpuUsageSync()
+    private double GetCpuUsage()
     {
         try
         {
@@ -277,7 +277,7 @@ public class SystemMonitor : ISystemMonitor, IDisposable
             }
             else
             {
-                cpuUsage = cpuUsagePeak = GetCpuUsageSync();
+                cpuUsage = cpuUsagePeak = GetCpuUsage();
                 (memoryUsed, _) = GetMemoryUsage();
                 memoryUsedPeak = memoryUsed;
             }

@@ -34,7 +34,7 @@ public class WindowsUpdateCollector : IUpdateCollector
         _isWindows = OperatingSystem.IsWindows();
     }
 
-    private MonitorSettings _settings => _settingsMonitor.CurrentValue;
+    private MonitorSettings Settings => _settingsMonitor.CurrentValue;
 
     /// <summary>
     /// Returns the pending Windows Updates.
@@ -43,12 +43,12 @@ public class WindowsUpdateCollector : IUpdateCollector
     /// </summary>
     public List<WindowsUpdate> GetPendingUpdates()
     {
-        if (!_isWindows || !_settings.EnableWindowsUpdateMonitoring)
+        if (!_isWindows || !Settings.EnableWindowsUpdateMonitoring)
         {
             return [];
         }
 
-        var intervalMinutes = _settings.WindowsUpdateCheckIntervalMinutes;
+        var intervalMinutes = Settings.WindowsUpdateCheckIntervalMinutes;
         if (DateTime.UtcNow - _lastCheck < TimeSpan.FromMinutes(intervalMinutes))
         {
             _logger.LogDebug(
