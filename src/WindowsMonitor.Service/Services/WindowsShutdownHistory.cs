@@ -118,7 +118,7 @@ public static class WindowsShutdownHistory
         {
             Kind = kind,
             Time = e.TimeUtc,
-            User = Limit(Text(e, 6)), Process = Limit(program), Reason = Limit(reason), Comment = Limit(Text(e, 5), MaxEvents)
+            User = Limit(Text(e, 6)), Process = Limit(program), Reason = Limit(reason), Comment = Limit(Text(e, 5), 500)
         };
     }
 
@@ -127,7 +127,7 @@ public static class WindowsShutdownHistory
     {
         var data = properties.OfType<byte[]>().FirstOrDefault(b => b.Length >= 32);
         int Word(int index) => BitConverter.ToUInt16(data!, 16 + index * 2);
-        try { return data is null ? null : new DateTime(Word(0), Word(1), Word(3), Word(7 - 3), Word(7 - 2), Word(7 - 1), Word(7), DateTimeKind.Utc); }
+        try { return data is null ? null : new DateTime(Word(0), Word(1), Word(3), Word(4), Word(5), Word(6), Word(7), DateTimeKind.Utc); }
         catch (ArgumentException) { return null; }
     }
 
