@@ -13,7 +13,7 @@ public interface IServiceSource
     ServiceSnapshot? GetService(string name);
 }
 
-/// <summary>Reads an event log's records newest-first (ascending record IDs).</summary>
+/// <summary>Reads an event log's records newest-first (descending record IDs).</summary>
 public interface IEventLogSource
 {
     IEnumerable<RawEvent> ReadNewestFirst(string logName, long afterRecordId);

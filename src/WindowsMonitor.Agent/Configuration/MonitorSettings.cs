@@ -66,7 +66,7 @@ public class MonitorSettings
     /// </summary>
     public Dictionary<string, string> ProcessNameAliases { get; set; } = new();
     public bool EnableEventLogMonitoring { get; set; } = true;
-    // Windows event logs, or JournalD unit names on Linux.
+    // Windows event logs, or journald unit names on Linux.
     public List<string>? EventLogs { get; set; }
     public List<string> EventLogExcludes { get; set; } = new();
     public int MaxEventLogEntries { get; set; } = 50;
@@ -96,7 +96,7 @@ public class MonitorSettings
     public int RemoteConfigIntervalMinutes { get; set; } = 5;
 
     public bool EnableSelfUpdate { get; set; } = true;
-    // PEM/BASE64 Ed25519 public key used to verify signed update manifests.
+    // PEM or base64 P-256 (ECDSA) public key that verifies signed releases.
     public string? UpdatePublicKey { get; set; }
     public int UpdateCheckIntervalHours { get; set; } = 24;
     public int UpdateRollbackMinutes { get; set; } = 10;
