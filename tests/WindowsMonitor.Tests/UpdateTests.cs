@@ -61,8 +61,8 @@ public class UpdateTests
         var (privateKey, publicKey) = ReleaseSignature.GenerateKeys();
         var agent = Agent([1, 2, 3], privateKey, publicKey, downloadUrl);
 
+        agent.Confirmation.OnReportDelivered("99.0.0");  // before the start, so that only the start's check sees it
         await agent.Worker.StartAsync(CancellationToken.None);
-        agent.Confirmation.OnReportDelivered("99.0.0");
         await Wait.Until(() => agent.Installer.Installs.Count == 1);
         await agent.Worker.StopAsync(CancellationToken.None);
 
