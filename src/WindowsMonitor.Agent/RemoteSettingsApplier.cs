@@ -72,9 +72,10 @@ public static class RemoteSettingsApplier
                     continue;
                 }
 
-                // A null for a value-type setting is bad data the server should
-                // never send (and must not be logged as "applied").
-                if (value is null && property.PropertyType.IsValueType)
+                // A null for a value-type or non-nullable setting is bad data the
+                // server should never send (and must not be logged as "applied").
+                if (value is null && (property.PropertyType.IsValueType
+                        || new NullabilityInfoContext().Create(property).WriteState == NullabilityState.NotNull))
                 {
                     ignored.Add(propertyName + " (null)");
                     continue;

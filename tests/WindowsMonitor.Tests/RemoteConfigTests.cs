@@ -91,6 +91,14 @@ public class RemoteConfigTests
         Assert.Equal(["Spooler"], target.ExcludedServices);
         Assert.Equal([("web", "http", null), ("disk-script", "script", "disk.sh")],
             target.Checks.Select(c => (c.Name, c.Type, c.Script)));
+
+        // A null list is bad data too: the local checks stay, a nullable list may be reset.
+        target.EventLogs = ["Security"];
+        (applied, ignored) = RemoteSettingsApplier.Apply(target, new JsonObject { ["Checks"] = null, ["EventLogs"] = null });
+        Assert.Equal(["EventLogs"], applied);
+        Assert.Equal(["Checks (null)"], ignored);
+        Assert.Equal(2, target.Checks.Count);
+        Assert.Null(target.EventLogs);
     }
 
     [Fact]
