@@ -265,6 +265,8 @@ public class SystemMonitor : ISystemMonitor, IDisposable
     {
         double cpuUsage, cpuUsagePeak;
         long memoryUsed, memoryUsedPeak;
+        // One collector set for the whole report: a rebuild meanwhile must not mix two.
+        var current = Current;
 
         lock (_sampleLock)
         {
@@ -300,20 +302,20 @@ public class SystemMonitor : ISystemMonitor, IDisposable
             MemoryTotalBytes = totalMemory,
             CpuUsagePercentPeak = cpuUsagePeak,
             MemoryUsedBytesPeak = Math.Min(memoryUsedPeak, totalMemory),
-            DiskMetrics = GetDiskMetrics(),
-            ServiceStatuses = Try("Service status", Current.ServiceCollector.Collect) ?? [],
+            DiskMetrics = GetDiskMetrics(current),
+            ServiceStatuses = Try("Service status", current.ServiceCollector.Collect) ?? [],
             WindowsUpdates = Try("Pending updates", _updateCollector.GetPendingUpdates) ?? [],
             HostInfo = CollectHostInfo(),
-            NetworkAdapters = Current.NetworkSampler?.Collect(),
-            TopProcesses = Current.ProcessSampler is not null
-                ? Try("Process", Current.ProcessSampler.Collect)
+            NetworkAdapters = current.NetworkSampler?.Collect(),
+            TopProcesses = current.ProcessSampler is not null
+                ? Try("Process", current.ProcessSampler.Collect)
                 : null,
-            EventLog = Current.EventLogCollector is not null
-                ? Try("Event log", Current.EventLogCollector.Collect)
+            EventLog = current.EventLogCollector is not null
+                ? Try("Event log", current.EventLogCollector.Collect)
                 : null,
-            Certificates = CollectCertificatesIfDue(),
-            Checks = Current.CheckRunner?.Results(),
-            Tags = NormalizedTags()
+            Certificates = CollectCertificatesIfDue(current),
+            Checks = current.CheckRunner?.Results(),
+            Tags = NormalizedTags(current)
         });
     }
 
@@ -321,8 +323,8 @@ public class SystemMonitor : ISystemMonitor, IDisposable
     /// Tags are arbitrary operator labels. A stuck value in the appsettings file would
     /// send an unbounded list forever, which also means an unbounded row.
     /// </summary>
-    private List<string> NormalizedTags() =>
-        Current.Settings.Tags.Where(t => !string.IsNullOrWhiteSpace(t))
+    private List<string> NormalizedTags(Collectors current) =>
+        current.Settings.Tags.Where(t => !string.IsNullOrWhiteSpace(t))
             .Select(t => t.Trim().ToLowerInvariant())
             .Distinct()
             .Take(20)
@@ -337,15 +339,15 @@ public class SystemMonitor : ISystemMonitor, IDisposable
         Try("Event log position", () => Current.EventLogCollector?.Commit());
     }
 
-    private List<CertificateInfo>? CollectCertificatesIfDue()
+    private List<CertificateInfo>? CollectCertificatesIfDue(Collectors current)
     {
-        if (Current.CertificateCollector is null || DateTime.UtcNow < _nextCertificateCheck)
+        if (current.CertificateCollector is null || DateTime.UtcNow < _nextCertificateCheck)
         {
             return null;
         }
 
-        _nextCertificateCheck = DateTime.UtcNow.AddMinutes(Math.Max(5, Current.Settings.CertificateCheckIntervalMinutes));
-        return Try("Certificate", Current.CertificateCollector.Collect);
+        _nextCertificateCheck = DateTime.UtcNow.AddMinutes(Math.Max(5, current.Settings.CertificateCheckIntervalMinutes));
+        return Try("Certificate", current.CertificateCollector.Collect);
     }
 
     /// <summary>
@@ -403,14 +405,14 @@ public class SystemMonitor : ISystemMonitor, IDisposable
         }
     }
 
-    private List<DiskMetrics> GetDiskMetrics()
+    private List<DiskMetrics> GetDiskMetrics(Collectors current)
     {
         var metrics = new List<DiskMetrics>();
 
         // Read once from the sampler: computing from cached values here would derive a
         // second, independent rate on a different cadence.
-        var io = Current.DiskIoSampler is not null
-            ? Try("Disk I/O", Current.DiskIoSampler.Collect)
+        var io = current.DiskIoSampler is not null
+            ? Try("Disk I/O", current.DiskIoSampler.Collect)
             : null;
 
         IReadOnlyList<VolumeUsage> volumes;

@@ -67,6 +67,36 @@ public class ReportingTests
         Assert.Equal(["production"], sent.Tags);
     }
 
+    private sealed class ChangingPlatform : TestPlatform
+    {
+        public Action? WhileReadingVolumes { get; set; }
+
+        public override IReadOnlyList<VolumeUsage> ReadVolumes()
+        {
+            WhileReadingVolumes?.Invoke();
+            WhileReadingVolumes = null;
+            return base.ReadVolumes();
+        }
+    }
+
+    [Fact]
+    public async Task A_settings_change_during_a_collection_leaves_the_report_on_one_version()
+    {
+        var options = new FixedOptionsMonitor<MonitorSettings>(Settings());
+        var platform = new ChangingPlatform();
+        using var monitor = new SystemMonitor(NullLogger<SystemMonitor>.Instance, options, platform,
+            new TestUpdates(), new TestHostInfo());
+        var changed = Settings();
+        changed.EnableProcessMonitoring = false;
+        changed.Tags = ["staging"];
+        platform.WhileReadingVolumes = () => options.Listener!(changed, null);
+
+        var collected = await monitor.CollectMetricsAsync();
+
+        Assert.Equal("sqlservr", Assert.Single(collected.TopProcesses!).Name);
+        Assert.Equal(["production"], collected.Tags);
+    }
+
     [Fact]
     public async Task Undelivered_samples_are_spooled_and_replayed_oldest_first_but_rejected_ones_are_not()
     {

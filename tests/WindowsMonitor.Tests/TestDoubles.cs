@@ -97,7 +97,13 @@ public sealed class FixedOptionsMonitor<T>(T value) : IOptionsMonitor<T>
 {
     public T CurrentValue => value;
     public T Get(string? name) => value;
-    public IDisposable? OnChange(Action<T, string?> listener) => null;
+    public Action<T, string?>? Listener { get; private set; }
+
+    public IDisposable? OnChange(Action<T, string?> listener)
+    {
+        Listener = listener;
+        return null;
+    }
 }
 
 public static class Wait
