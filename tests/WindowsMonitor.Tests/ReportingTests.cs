@@ -98,6 +98,17 @@ public class ReportingTests
     }
 
     [Fact]
+    public void Without_the_memory_counter_used_memory_is_the_machines_not_this_process_heap()
+    {
+        using var platform = new WindowsPlatform(NullLogger<WindowsPlatform>.Instance);
+        GC.Collect(); // the runtime takes the machine's memory load at a collection
+
+        var (used, total) = platform.ReadMemory();
+
+        Assert.InRange(used, Environment.WorkingSet, total);
+    }
+
+    [Fact]
     public async Task Undelivered_samples_are_spooled_and_replayed_oldest_first_but_rejected_ones_are_not()
     {
         var settings = Settings();

@@ -61,7 +61,7 @@ public sealed class WindowsPlatform : AgentPlatform, IDisposable
     {
         var gcInfo = GC.GetGCMemoryInfo();
         if (_availableMemoryCounter == null)
-            return (gcInfo.HeapSizeBytes, gcInfo.TotalAvailableMemoryBytes);
+            return (gcInfo.MemoryLoadBytes, gcInfo.TotalAvailableMemoryBytes);
 
         var totalCapacity = gcInfo.TotalAvailableMemoryBytes;
         var availableMemory = (long)_availableMemoryCounter.NextValue();
