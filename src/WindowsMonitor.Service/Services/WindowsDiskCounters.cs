@@ -69,7 +69,17 @@ public sealed partial class WindowsDiskCounters : IDiskIoReader, IDisposable
             foreach (var newInstance in instances.Where(i => !_volumes.ContainsKey(i)))
             {
                 var counters = new VolumeCounters(newInstance);
-                counters.Prime();
+                try
+                {
+                    counters.Prime();
+                }
+                catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException)
+                {
+                    // Gone or unreadable since it was listed: release it and go on with the others.
+                    _logger.LogDebug(ex, "Disk counters for {Drive} unavailable", newInstance);
+                    counters.Dispose();
+                    continue;
+                }
                 _volumes[newInstance.ToUpperInvariant()] = counters;
             }
         }
